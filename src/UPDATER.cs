@@ -33,7 +33,7 @@ namespace Snake_UPDATER
             OldUpdaterFolder = Path.Combine(AppFolder, "SNAKE UPDATER");
             ZipFilePath = Path.Combine(AppFolder, "UpdateSnakeLoader.zip");
             ExtractPath = Path.Combine(AppFolder, "Snake-Loader-main");
-            StartUpdateProcess();
+            Shown += (s, e) => StartUpdateProcess();
         }
 
         private async void StartUpdateProcess()
@@ -169,7 +169,7 @@ namespace Snake_UPDATER
 
                 using (HttpClient client = new HttpClient())
                 {
-                    byte[] fileBytes = await client.GetByteArrayAsync("https://github.com/Pritelor/Snake-Loader/archive/refs/heads/main.zip");
+                    byte[] fileBytes = await client.GetByteArrayAsync(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"]);
                     File.WriteAllBytes(ZipFilePath, fileBytes);
                 }
 
