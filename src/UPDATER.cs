@@ -20,6 +20,7 @@ namespace Snake_UPDATER
         private readonly string OldUpdaterFolder;
         private readonly string ZipFilePath;
         private readonly string ExtractPath;
+        private bool BackupCreated;
 
         private MetroLabel LabelStatus;
         private MetroProgressBar ProgressBarUpdate;
@@ -86,6 +87,7 @@ namespace Snake_UPDATER
             await Task.Delay(1000);
 
             await BackupInstallation();
+            BackupCreated = true;
 
             UpdateStatus("Backup terminé avec succès.", Color.Green);
             UpdateProgress(100);
@@ -185,11 +187,19 @@ namespace Snake_UPDATER
 
         private async Task RestoreBackup()
         {
+            if (!BackupCreated) return;
             foreach (var file in Directory.GetFiles(BackupFolder, "*", SearchOption.AllDirectories))
             {
                 string destinationPath = Path.Combine(AppFolder, file.Substring(BackupFolder.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
-                File.Copy(file, destinationPath, true);
+                try
+                {
+                    File.Copy(file, destinationPath, true);
+                }
+                catch (Exception ex)
+                {
+                    UpdateStatus($"Erreur restauration fichier : {ex.Message}", Color.Red);
+                }
             }
 
             await Task.Delay(1000);

@@ -98,9 +98,13 @@ public class UpdaterTests : IDisposable
         Assert.Contains("Loader stand-in started in " + App + "/", printed);
     }
 
-    [Fact]
-    public void FailedDownloadRestoresTheBackupAndShowsTheError()
+    // A file named Backup_OldVersion makes the update fail before its backup exists: nothing is to be restored then.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FailedUpdateRestoresTheBackupAndShowsTheError(bool failsBeforeTheBackup)
     {
+        if (failsBeforeTheBackup) Write(App, "Backup_OldVersion", "not a folder");
         var updater = StartUpdater();
         var search = Start("timeout", "60 xdotool search --sync --name ^Erreur$", App);
         Assert.True(search.WaitForExit(90_000) && search.ExitCode == 0, "no error box");
@@ -108,7 +112,8 @@ public class UpdaterTests : IDisposable
 
         Assert.Equal("old", File.ReadAllText(Path.Combine(App, "old.txt")));
         Assert.Equal("old sub", File.ReadAllText(Path.Combine(App, "sub/a.txt")));
-        Assert.Equal(new[] { "MetroFramework.dll", "UPDATER.exe", "UPDATER.exe.config", "old.txt" },
+        Assert.Equal(new[] { "MetroFramework.dll", "UPDATER.exe", "UPDATER.exe.config", "old.txt" }
+            .Concat(failsBeforeTheBackup ? new[] { "Backup_OldVersion" } : []).Order(StringComparer.Ordinal),
             Directory.GetFiles(App).Select(Path.GetFileName).Order(StringComparer.Ordinal));
     }
 }
